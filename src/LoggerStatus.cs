@@ -1,0 +1,13 @@
+namespace MelviRix.DAQEngine
+{
+    /// <summary>
+    /// Logger states, from stopped through monitoring to recording.
+    /// </summary>
+    public enum LoggerStatus
+    {
+        None,
+        Stop,
+        Monitor,
+        Record,
+    }
+}
