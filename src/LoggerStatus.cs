@@ -9,5 +9,6 @@ namespace MelviRix.DAQEngine
         Stop,
         Monitor,
         Record,
+        Wait,
     }
 }

@@ -1428,7 +1428,7 @@ namespace MelviRix.DAQEngine
             {
                 double value = 0;
                 UInt16 flag = 0;
-                data.GetData(0, i, ref value, ref flag);
+                data.GetData(0, i, out value, out flag);
                 Console.WriteLine("Data No:{0} \t value{1} \t status:{2}", i, value, flag);
             }
         }

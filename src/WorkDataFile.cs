@@ -369,7 +369,7 @@ namespace MelviRix.DAQEngine
 
         protected string MakeDataFilePath()
         {
-            string fillPath = dataFilePath + "\\" + dataFileName;
+            string fillPath = Path.Combine(dataFilePath, dataFileName);
             fillPath += Suffix;
             if (appendIntervalToPath)
             {
