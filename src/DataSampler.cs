@@ -170,6 +170,11 @@ namespace MelviRix.DAQEngine
 
         public void AppendMark(DataMark mark)
         {
+            // The record of sample point P holds the source scans after P - dataNumPerSample up to
+            // P; the next record to append is that of nextSampleDataNo.
+            long samplesAfter = (long)Math.Floor((double)(nextSampleDataNo - mark.dataNo) / dataNumPerSample);
+            mark.dataNo = dstProvider.NextNo - samplesAfter;
+            dstProvider.AppendMark(mark);
         }
 
         public long NextNo

@@ -125,6 +125,26 @@ namespace MelviRix.DAQEngine.Tests
         }
 
         [Fact]
+        public void MarkDuringRecordingIsWrittenToItsRecord()
+        {
+            var work = new SingleIntervalWork(Device(20, Group(1, 0.5, 1.0, 2)));
+            Run(work.StartCollection);
+            string dir = NewFolder();
+            Run(h => work.StartRecord(dir, "marked", false, RecordStartAction.None, h));
+            long startNo, endNo;
+            work.GetDataRange(out startNo, out endNo);
+            WaitUntil(() => { work.GetDataRange(out startNo, out long newest); return newest >= endNo + 3; }, "scans");
+            Assert.True(work.AppendMark(1, endNo + 1, "rec"));
+            Run(h => work.StopRecord(RecordStopAction.None, h));
+
+            PtfContent file = PtfContent.Read(Path.Combine(dir, "marked.ptf"));
+            Assert.Equal(new[] { "rec" }, file.MarkLabels);
+            double secondsAfterFirstRecord = (file.MarkDataTimes[0] - file.OriginTime).TotalSeconds;
+            Assert.Equal((long)Math.Ceiling(secondsAfterFirstRecord / file.Interval), file.MarkNos[0]);
+            Run(h => work.StopCollection(RecordStopAction.None, h));
+        }
+
+        [Fact]
         public void AlarmBitsRaiseAlarmsUntilAcknowledged()
         {
             var work = new MultiIntervalWork(TwoGroups());

@@ -73,6 +73,30 @@ namespace MelviRix.DAQEngine.Tests
             Assert.Equal(21, sampler.NextNo);
         }
 
+        [Fact]
+        public void DataSamplerMovesMarksToTheRecordHoldingTheirScan()
+        {
+            var src = new MemDataProvider(Tags(), 0, Ten.AddSeconds(7), 1.0, 100, true, false);
+            var dst = new MemDataProvider(Tags(), 0, Ten, 5.0, 100, true, false);
+            var sampler = new DataSampler(true);
+            sampler.Setup(src, 0, dst, 5.0);
+            sampler.AppendData(0, Scans(new double[6], new ushort[6]));
+
+            // Sample points 3, 8, 13: scan 3 is record 0, scans 4..8 record 1, 9..13 record 2.
+            foreach (long no in new long[] { 3, 5, 9 })
+            {
+                sampler.AppendMark(new DataMark { dataNo = no });
+            }
+            var numbers = new List<long>();
+            for (int i = 0; i < dst.MarkNum; i++)
+            {
+                DataMark mark = new DataMark();
+                dst.GetMark(i, ref mark);
+                numbers.Add(mark.dataNo);
+            }
+            Assert.Equal(new long[] { 0, 1, 2 }, numbers);
+        }
+
         private static bool Meets(Func<int, double> value, Func<int, ushort> status, TimeSpan runTime, int scanNum, out DateTime meetTime)
         {
             var setting = new StopConditionSetting { Type = ConditionType.AutoStop, RunTime = runTime, SampleDataNum = 3, SampleDataInterval = 1 };

@@ -51,6 +51,7 @@ namespace MelviRix.DAQEngine.Tests
         public List<long> RecordNos = new List<long>();
         public List<byte[]> Records = new List<byte[]>();
         public List<long> MarkNos = new List<long>();
+        public List<DateTime> MarkDataTimes = new List<DateTime>();
         public List<string> MarkLabels = new List<string>();
 
         public static PtfContent Read(string path)
@@ -105,7 +106,8 @@ namespace MelviRix.DAQEngine.Tests
                         for (int i = 0; i < count; i++)
                         {
                             c.MarkNos.Add(r.ReadInt64());
-                            r.ReadInt64(); r.ReadInt64(); r.ReadInt64();
+                            c.MarkDataTimes.Add(new DateTime(r.ReadInt64()));
+                            r.ReadInt64(); r.ReadInt64();
                             c.MarkLabels.Add(r.ReadString());
                         }
                     }
