@@ -128,7 +128,14 @@ namespace MelviRix.DAQEngine
                 if (tmpStatus == LoggerStatus.Record && conditionChecker != null && conditionChecker.NeedCheck)
                 {
                     // 记录过程中检测结束条件
-                    conditionChecker.CheckCondition(newProviders);
+                    if (!conditionChecker.Ready)
+                    {
+                        conditionChecker.Setup(newProviders, MonitorGroupInfos);
+                    }
+                    if (conditionChecker.Ready)
+                    {
+                        conditionChecker.CheckCondition(newProviders);
+                    }
                 }
             }
         }

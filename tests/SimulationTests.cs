@@ -83,6 +83,30 @@ namespace MelviRix.DAQEngine.Tests
         }
 
         [Fact]
+        public void SimulatedRecordingWithAutoStopKeepsRunningAndStops()
+        {
+            MultiIntervalWork work = NewWork();
+            work.SetStopCondition(new StopConditionSetting { Type = ConditionType.AutoStop });
+            var results = new BlockingCollection<WorkErrorCode>();
+            Assert.True(work.StartCollection(results.Add));
+            Assert.Equal(WorkErrorCode.None, Take(results));
+            string dir = NewFolder();
+            Assert.True(work.StartRecord(dir, "auto", false, RecordStartAction.None, results.Add));
+            Assert.Equal(WorkErrorCode.None, Take(results));
+
+            long startNo, recordStart, endNo;
+            work.GetDataRange(0, out startNo, out recordStart);
+            WaitUntil(() => { work.GetDataRange(0, out startNo, out endNo); return endNo >= recordStart + 15; }, "recording");
+            Assert.True(work.StopRecord(RecordStopAction.None, results.Add));
+            Assert.Equal(WorkErrorCode.None, Take(results));
+            Assert.Equal(LoggerStatus.Monitor, work.GetLoggerStatus());
+            Assert.Empty(work.ActiveFileNames);
+            Assert.NotEmpty(PtfContent.Read(Path.Combine(dir, "auto-1-1s.ptf")).Records);
+            Assert.True(work.StopCollection(RecordStopAction.None, results.Add));
+            Assert.Equal(WorkErrorCode.None, Take(results));
+        }
+
+        [Fact]
         public void ControlCallWhileOneIsPendingIsRefused()
         {
             MultiIntervalWork work = NewWork();
