@@ -966,6 +966,7 @@ namespace MelviRix.DAQEngine
 
                         if (errCode != WorkErrorCode.None)
                         {
+                            SetLastError(errCode);
                             this.ctrlOprt.ResultHandler(errCode);
                             // ctrlOprt is cleared here so a new control call is accepted.
                             // WaitForCtrlOprtFinish then finds no matching operation and reports

@@ -167,6 +167,7 @@ namespace MelviRix.DAQEngine.Tests
         {
             var empty = new MultiIntervalWork(Device(1, Group(1, 1.0, 1.0)));
             Run(empty.StartCollection, WorkErrorCode.NoAvailableChannel);
+            Assert.Equal(WorkErrorCode.NoAvailableChannel, empty.GetLastError());
             Run(h => empty.StopCollection(RecordStopAction.None, h));
 
             StandInLogger device = TwoGroups();
