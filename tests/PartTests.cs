@@ -43,13 +43,23 @@ namespace MelviRix.DAQEngine.Tests
             return Scans(new[] { value }, new[] { status });
         }
 
+        /// <summary>
+        /// Samples a 1 s source starting at 10:00:07 every 5 s into dst.
+        /// </summary>
+        private static DataSampler FiveSecondSampler(out MemDataProvider dst)
+        {
+            var src = new MemDataProvider(Tags(), 0, Ten.AddSeconds(7), 1.0, 100, true, false);
+            dst = new MemDataProvider(Tags(), 0, Ten, 5.0, 100, true, false);
+            var sampler = new DataSampler(true);
+            sampler.Setup(src, 0, dst, 5.0);
+            return sampler;
+        }
+
         [Fact]
         public void DataSamplerSamplesOnClockBoundariesAndFillsGaps()
         {
-            var src = new MemDataProvider(Tags(), 0, Ten.AddSeconds(7), 1.0, 100, true, false);
-            var dst = new MemDataProvider(Tags(), 0, Ten, 5.0, 100, true, false);
-            var sampler = new DataSampler(true);
-            sampler.Setup(src, 0, dst, 5.0);
+            MemDataProvider dst;
+            DataSampler sampler = FiveSecondSampler(out dst);
 
             // 10:00:07, 08, 09, 10: the first sample point is 10:00:10, scan 3.
             sampler.AppendData(0, Scans(new[] { 1.0, 2.0, 3.0, 4.0 }, new ushort[] { 0x01, 0x02, 0, 0 }));
@@ -76,10 +86,8 @@ namespace MelviRix.DAQEngine.Tests
         [Fact]
         public void DataSamplerMovesMarksToTheRecordHoldingTheirScan()
         {
-            var src = new MemDataProvider(Tags(), 0, Ten.AddSeconds(7), 1.0, 100, true, false);
-            var dst = new MemDataProvider(Tags(), 0, Ten, 5.0, 100, true, false);
-            var sampler = new DataSampler(true);
-            sampler.Setup(src, 0, dst, 5.0);
+            MemDataProvider dst;
+            DataSampler sampler = FiveSecondSampler(out dst);
             sampler.AppendData(0, Scans(new double[6], new ushort[6]));
 
             // Sample points 3, 8, 13: scan 3 is record 0, scans 4..8 record 1, 9..13 record 2.

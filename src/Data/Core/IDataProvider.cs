@@ -63,6 +63,10 @@ namespace MelviRix.Data.Core
         /// it holds none of them.
         /// </summary>
         void GetData(long startNo, long endNo, ref IDataProvider provider);
+        /// <summary>
+        /// One channel of a held scan; false, with a status marking the value as not valid,
+        /// outside the held range.
+        /// </summary>
         bool GetData(int ch, long no, out double value, out ushort status);
         void GetTime(long no, out DateTime time);
         void AppendMark(DataMark mark);
