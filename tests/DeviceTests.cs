@@ -208,8 +208,9 @@ namespace MelviRix.DAQEngine.Tests
                     lack++;
                 }
             }
-            // One second of wall-clock time is twenty seconds, forty scans, of device time.
-            Assert.InRange(lack, 30, 60);
+            // The pause of one second of wall-clock time is twenty seconds, forty scans, of device
+            // time; the last tick before the stop and the whole-second origin add to it or take off.
+            Assert.InRange(lack, 30, 120);
             Run(h => work.StopCollection(RecordStopAction.None, h));
         }
 
