@@ -647,6 +647,12 @@ namespace MelviRix.DAQEngine
                             bool bHasAlarm = AlarmHelper.AddAlarms(ref this.alarms, ref this.alarmsOnGoing,
                                                  provider, beginNo + this.dataNoOffsets[i], provider.NextNo);
 
+                            if (bHasAlarm)
+                            {
+                                LoggerState state = GetLoggerState();
+                                state.alarmOn = this.alarmsOnGoing.Count > 0;
+                                SetLoggerState(state);
+                            }
                             if (bHasAlarm && this.AlarmChangedEvent != null)
                                 this.AlarmChangedEvent(null, null);
 
@@ -1233,6 +1239,12 @@ namespace MelviRix.DAQEngine
                         // example, NextNo 500 with 20 lost scans gives 520.
                         Int64 offset = this.dataProviders[i].NextNo + lackNum;
                         this.dataProviders[i].AppendLackData(offset);
+                        if (lackNum > 0)
+                        {
+                            LoggerState state = GetLoggerState();
+                            state.dataLack = true;
+                            SetLoggerState(state);
+                        }
                         if (status == LoggerStatus.Record &&
                             this.dataFiles[i] != null)
                         {

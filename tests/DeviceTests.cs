@@ -147,11 +147,14 @@ namespace MelviRix.DAQEngine.Tests
         [Fact]
         public void AlarmBitsRaiseAlarmsUntilAcknowledged()
         {
-            var work = new MultiIntervalWork(TwoGroups());
+            // At speed 20 a tick reads ten device seconds and can step over a whole alarm; at 4 it
+            // reads two, so alarms are still on after some ticks.
+            var work = new MultiIntervalWork(TwoGroups(4));
             int changed = 0;
             work.AlarmChangedEvent = (s, e) => Interlocked.Increment(ref changed);
             Run(work.StartCollection);
             WaitUntil(() => changed > 0, "an alarm");
+            WaitUntil(() => work.GetLoggerState().alarmOn, "alarmOn while an alarm is on");
             Run(h => work.StopCollection(RecordStopAction.None, h));
 
             List<AlarmInfo> alarms = work.GetAlarms();
@@ -190,6 +193,7 @@ namespace MelviRix.DAQEngine.Tests
             WaitUntil(() => NewestNo(work, 0) >= 10, "scans");
             Run(h => work.StopCollection(RecordStopAction.None, h));
             long oldEnd = NewestNo(work, 0);
+            Assert.False(work.GetLoggerState().dataLack);
             Thread.Sleep(1000);
 
             Run(work.StartCollection);
@@ -211,6 +215,7 @@ namespace MelviRix.DAQEngine.Tests
             // The pause of one second of wall-clock time is twenty seconds, forty scans, of device
             // time; the last tick before the stop and the whole-second origin add to it or take off.
             Assert.InRange(lack, 30, 120);
+            Assert.True(work.GetLoggerState().dataLack);
             Run(h => work.StopCollection(RecordStopAction.None, h));
         }
 
