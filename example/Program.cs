@@ -47,10 +47,12 @@ namespace MelviRix.DAQEngine.Example
             Console.WriteLine("StartRecord: {0}", Call(work.StartRecord(folder, "example", false, RecordStartAction.StartCalcAndRecord, results.Add), results));
             Console.WriteLine("State: {0}, files: {1}", work.GetLoggerStatus(), string.Join(", ", work.ActiveFileNames));
 
+            // The mark goes on the newest scan a moment into the recording, so a record holds it.
+            Thread.Sleep(2000);
             long startNo, endNo;
             work.GetDataRange(0, out startNo, out endNo);
             Console.WriteLine("AppendMark at scan {0}: {1}", endNo, work.AppendMark(0, 1, endNo, "example mark"));
-            Thread.Sleep(7000);
+            Thread.Sleep(5000);
             Console.WriteLine("Record time: {0}", work.GetLoggerState().recordTime);
 
             Console.WriteLine("StopRecord: {0}", Call(work.StopRecord(RecordStopAction.StopCalcAndRecord, results.Add), results));

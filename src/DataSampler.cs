@@ -171,10 +171,14 @@ namespace MelviRix.DAQEngine
         public void AppendMark(DataMark mark)
         {
             // The record of sample point P holds the source scans after P - dataNumPerSample up to
-            // P; the next record to append is that of nextSampleDataNo.
+            // P; the next record to append is that of nextSampleDataNo. A mark on a scan before
+            // the first record belongs to no record of the destination.
             long samplesAfter = (long)Math.Floor((double)(nextSampleDataNo - mark.dataNo) / dataNumPerSample);
             mark.dataNo = dstProvider.NextNo - samplesAfter;
-            dstProvider.AppendMark(mark);
+            if (mark.dataNo >= dstProvider.OriginNo)
+            {
+                dstProvider.AppendMark(mark);
+            }
         }
 
         public long NextNo

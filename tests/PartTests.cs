@@ -103,6 +103,10 @@ namespace MelviRix.DAQEngine.Tests
                 numbers.Add(mark.dataNo);
             }
             Assert.Equal(new long[] { 0, 1, 2 }, numbers);
+
+            // Scan -2, before the sampler's start, would come out at record -1: no record holds it.
+            sampler.AppendMark(new DataMark { dataNo = -2 });
+            Assert.Equal(3, dst.MarkNum);
         }
 
         private static bool Meets(Func<int, double> value, Func<int, ushort> status, TimeSpan runTime, int scanNum, out DateTime meetTime)

@@ -99,17 +99,19 @@ namespace MelviRix.Data.Provider
             {
                 return false;
             }
-            if (this.writtenMarkNum < MarkNum)
+            // A mark appended on another thread during the write waits for the next one.
+            int markNum = MarkNum;
+            if (this.writtenMarkNum < markNum)
             {
                 List<DataMark> marks = new List<DataMark>();
-                for (int i = this.writtenMarkNum; i < MarkNum; i++)
+                for (int i = this.writtenMarkNum; i < markNum; i++)
                 {
                     DataMark mark = new DataMark();
                     GetMark(i, ref mark);
                     marks.Add(mark);
                 }
                 PtfFile.WriteMarks(this.writer, marks);
-                this.writtenMarkNum = MarkNum;
+                this.writtenMarkNum = markNum;
             }
             return true;
         }
