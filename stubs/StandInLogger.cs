@@ -58,7 +58,7 @@ namespace MelviRix.Device.StandIn
 
         /// <summary>
         /// A person reconfiguring the logger: a running session stops with ConfigChanged and a new
-        /// one starts with the new setting.
+        /// one starts with the new setting; a stopped one is marked ConfigChanged.
         /// </summary>
         public void ChangeSetting(DeviceMonitorSetting newSetting)
         {
@@ -71,6 +71,10 @@ namespace MelviRix.Device.StandIn
                 if (restart)
                 {
                     current.Stop(Now(), MonitorSessionStopReason.ConfigChanged);
+                }
+                else if (current != null)
+                {
+                    current.Reason = MonitorSessionStopReason.ConfigChanged;
                 }
             }
             if (restart)
@@ -85,8 +89,8 @@ namespace MelviRix.Device.StandIn
         }
 
         /// <summary>
-        /// Begins a new session and stops the one before it, which then counts as followed by a
-        /// gap; with no channel in any group, reports NoAvailableChannel instead.
+        /// Begins a new session at the next whole second and stops the one before it, which then
+        /// counts as followed by a gap; with no channel in any group, reports NoAvailableChannel instead.
         /// </summary>
         public void Start()
         {
@@ -109,7 +113,7 @@ namespace MelviRix.Device.StandIn
                             last.Reason = MonitorSessionStopReason.DataLack;
                         }
                     }
-                    this.sessions.Add(new Session(this.setting, new DateTime(now.Ticks - now.Ticks % TimeSpan.TicksPerSecond)));
+                    this.sessions.Add(new Session(this.setting, new DateTime((now.Ticks / TimeSpan.TicksPerSecond + 1) * TimeSpan.TicksPerSecond)));
                 }
             }
             if (noChannel && OnMonitorError != null)
@@ -357,6 +361,11 @@ namespace MelviRix.Device.StandIn
 
             public long LastReadableNo(int group, DateTime now)
             {
+                // A group with no channels has no scans.
+                if (Setting.MonitorGroups[group].Channels.Count == 0)
+                {
+                    return -1;
+                }
                 DateTime end = Stopped ? StopTime : now;
                 long newest = (long)Math.Floor((end - Origin).TotalSeconds / Setting.MonitorGroups[group].MonitorInterval + 1e-9);
                 return Math.Min(newest, ReleasedFrom[group] - 1);
