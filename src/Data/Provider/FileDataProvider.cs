@@ -77,13 +77,7 @@ namespace MelviRix.Data.Provider
             if (startNo <= endNo)
             {
                 int count = (int)(endNo - startNo + 1);
-                int scanSize = GetScanSize();
-                byte[] records = new byte[count * scanSize];
-                for (int k = 0; k < count; k++)
-                {
-                    Array.Copy(GetScanData(startNo + k), 0, records, k * scanSize, scanSize);
-                }
-                PtfFile.WriteRecords(this.writer, startNo, count, scanSize, records);
+                PtfFile.WriteRecords(this.writer, startNo, count, GetScanSize(), GetScans(startNo, count));
                 FileDataNum += count;
                 this.nextWriteNo = endNo + 1;
             }

@@ -175,12 +175,7 @@ namespace MelviRix.Data.Provider
             GetTime(startNo, out startTime);
             int count = (int)(endNo - startNo + 1);
             MemDataProvider part = new MemDataProvider(this.tags, startNo, startTime, Interval, count, this.dataStatusExist, this.fastMode);
-            byte[] scans = new byte[count * this.scanSize];
-            for (int k = 0; k < count; k++)
-            {
-                Array.Copy(this.buffer, GetScanPos(startNo + k), scans, k * this.scanSize, this.scanSize);
-            }
-            part.AppendData(startNo, scans);
+            part.AppendData(startNo, GetScans(startNo, count));
             provider = part;
         }
 
@@ -224,6 +219,19 @@ namespace MelviRix.Data.Provider
             }
             mark = this.marks[index];
             return true;
+        }
+
+        /// <summary>
+        /// The held scans from startNo on, count of them, one after the other.
+        /// </summary>
+        protected byte[] GetScans(long startNo, int count)
+        {
+            byte[] scans = new byte[count * this.scanSize];
+            for (int k = 0; k < count; k++)
+            {
+                Array.Copy(this.buffer, GetScanPos(startNo + k), scans, k * this.scanSize, this.scanSize);
+            }
+            return scans;
         }
 
         /// <summary>
