@@ -108,6 +108,7 @@ namespace MelviRix.DAQEngine
                         MonitorGroupConditionChecker monRecordCondChecker = new MonitorGroupConditionChecker()
                         {
                             MonitorGroupNo = monitorGroupInfos[i].MonitorGroupNo,
+                            ProviderIndex = i,
                             LastDataNo = -1
                         };
                         // A private copy of the data with capacity 200000 is kept, so past sample
@@ -135,9 +136,8 @@ namespace MelviRix.DAQEngine
             {
                 for (int i = 0; i < monitorGroupsCheckers.Count; i++)
                 {
-                    // providers[i] is matched to checker i, so this relies on every group being
-                    // used and in the same order.
-                    meet &= monitorGroupsCheckers[i].MeetCondition(providers[i], out meetTime);
+                    // Each checker reads the provider of its own group; unused groups have none.
+                    meet &= monitorGroupsCheckers[i].MeetCondition(providers[monitorGroupsCheckers[i].ProviderIndex], out meetTime);
                 }
             }
             ConditionMeet = meet;
@@ -185,6 +185,7 @@ namespace MelviRix.DAQEngine
         bool simuMode = false;
 
         public int MonitorGroupNo;
+        public int ProviderIndex;
         public long LastDataNo;
         public IDataProvider DataProvider;
 
@@ -204,6 +205,11 @@ namespace MelviRix.DAQEngine
         DateTime startTime;
 
         bool conditionMeet;
+
+        /// <summary>
+        /// The time of the scan that met the condition, handed out again on later calls.
+        /// </summary>
+        DateTime conditionMeetTime;
 
         public MonitorGroupConditionChecker()
         {
@@ -292,10 +298,12 @@ namespace MelviRix.DAQEngine
                     LastDataNo = provider.NextNo - 1;
                 }
                 conditionMeet = ret;
+                conditionMeetTime = meetTime;
             }
             else
             {
                 ret = conditionMeet;
+                meetTime = conditionMeetTime;
             }
 
             return ret;

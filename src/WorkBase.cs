@@ -67,6 +67,7 @@ namespace MelviRix.DAQEngine
             this.dataNoOffsets = new List<Int64>();
 
             this.dataFiles = new List<WorkDataFile>();
+            this.alarms = new SortedSet<AlarmInfo>(new ByAlarmTime());
 
             this.lockObject = new object();
             this.nextStatus = LoggerStatus.None;
@@ -497,7 +498,7 @@ namespace MelviRix.DAQEngine
                     provider.GetTime(dataNo, out dataTime);
                     DataMark mark = new DataMark() { dataNo = dataNo, dataTime = dataTime, groupMask = groupMask, time = DateTime.Now, label = label };
                     provider.AppendMark(mark);
-                    if (dataProviderIndex < this.dataFiles.Count)
+                    if (dataProviderIndex < this.dataFiles.Count && this.dataFiles[dataProviderIndex] != null)
                     {
                         this.dataFiles[dataProviderIndex].AppendMark(mark);
                     }
@@ -670,8 +671,8 @@ namespace MelviRix.DAQEngine
                                 this.dataFiles[i].AppendData(beginNo + this.dataNoOffsets[i], datas);
                             }
                             // The barricade is moved after each append, once the appended data has
-                            // been handed to the file and the checker.
-                            this.device.UpdateBarricade(this.deviceSessionNo, i, this.deviceBarricadeIds[i], bufferEndNo + 1);
+                            // been handed to the file and the checker, to the first scan not read yet.
+                            this.device.UpdateBarricade(this.deviceSessionNo, i, this.deviceBarricadeIds[i], provider.NextNo - this.dataNoOffsets[i]);
                         }
                     }
                 }
@@ -1176,12 +1177,12 @@ namespace MelviRix.DAQEngine
                 {
                     file.Close();
                 }
-                if (RecordStoppedEvent != null)
-                {
-                    RecordStoppedEvent(this, null);
-                }
             }
             this.dataFiles.Clear();
+            if (RecordStoppedEvent != null)
+            {
+                RecordStoppedEvent(this, null);
+            }
 
             LogWriter.Instance.WriteToLog(EventLogEntryType.Information, "Record stopped.");
 

@@ -152,6 +152,7 @@ namespace MelviRix.DAQEngine.Tests
             var work = new MultiIntervalWork(TwoGroups(4));
             int changed = 0;
             work.AlarmChangedEvent = (s, e) => Interlocked.Increment(ref changed);
+            Assert.Empty(work.GetAlarms());
             Run(work.StartCollection);
             WaitUntil(() => changed > 0, "an alarm");
             WaitUntil(() => work.GetLoggerState().alarmOn, "alarmOn while an alarm is on");
@@ -251,6 +252,25 @@ namespace MelviRix.DAQEngine.Tests
             Assert.Single(meetTimes);
             Assert.Equal(TimeSpan.Zero, meetTimes[0].TimeOfDay - TimeSpan.FromMinutes(Math.Floor(meetTimes[0].TimeOfDay.TotalMinutes)));
             Assert.Equal(recordTime, work.GetLoggerState().recordTime);
+            Run(h => work.StopRecord(RecordStopAction.None, h));
+            Run(h => work.StopCollection(RecordStopAction.None, h));
+        }
+
+        [Fact]
+        public void AutoStopAndMarksPassOverAnUnusedGroup()
+        {
+            // The first group has no channel. Reading at most 1000 scans a tick, the 0.1 s group
+            // gets 100 device seconds a tick and meets its ten minutes ticks after the 1 s group.
+            var work = new MultiIntervalWork(Device(6000, Group(1, 1.0, 1.0), Group(2, 0.1, 1.0, 1), Group(3, 1.0, 1.0, 1)));
+            var meetTimes = new List<DateTime>();
+            work.MeetConditionEvent = (s, time) => meetTimes.Add(time);
+            work.SetStopCondition(new StopConditionSetting { Type = ConditionType.AutoStop, RunTime = TimeSpan.FromMinutes(10), SampleDataInterval = 1 });
+            Run(work.StartCollection);
+            Run(h => work.StartRecord(NewFolder(), "unused", false, RecordStartAction.None, h));
+            Assert.True(work.AppendMark(0, 1, 0, "unused"));
+            WaitUntil(() => meetTimes.Count > 0, "MeetConditionEvent");
+
+            Assert.NotEqual(DateTime.MinValue, meetTimes[0]);
             Run(h => work.StopRecord(RecordStopAction.None, h));
             Run(h => work.StopCollection(RecordStopAction.None, h));
         }
