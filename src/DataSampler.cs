@@ -156,6 +156,10 @@ namespace MelviRix.DAQEngine
             if (sampleNum > 0 && !isCacheDataEmpty)
             {
                 dstProvider.AppendData(dstProvider.NextNo, cacheDataScan);
+                if (DstProviderDataAppendEvent != null)
+                {
+                    DstProviderDataAppendEvent(this, null);
+                }
                 isCacheDataEmpty = true;
                 dstProvider.AppendLackData(dstProvider.NextNo + sampleNum - 1);
             }

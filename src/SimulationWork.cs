@@ -18,6 +18,11 @@ namespace MelviRix.DAQEngine
 
         int updateInterval = 100;
 
+        /// <summary>
+        /// Ticks run since the providers were built.
+        /// </summary>
+        long tickNum;
+
         public SimulationWork(List<MonitorGroupInfo> infos) : base(null)
         {
             // Simulation mode makes the stop checker judge every channel, ignoring JudgeChannels.
@@ -60,6 +65,7 @@ namespace MelviRix.DAQEngine
             dataNums.Clear();
             originTimes.Clear();
             originNos.Clear();
+            tickNum = 0;
             for (int i = 0; i < MonitorGroupInfos.Count; i++)
             {
                 dataNums.Add(0);
@@ -84,14 +90,15 @@ namespace MelviRix.DAQEngine
 
                 //生成新数据并更新
                 List<IDataProvider> newProviders = new List<IDataProvider>();
+                tickNum++;
 
                 for (int i = 0; i < MonitorGroupInfos.Count; i++)
                 {
                     MonitorGroupInfo mgInfo = MonitorGroupInfos[i];
 
-                    // Integer division drops the remainder. Example: a 300 ms tick with a 200 ms
-                    // interval gives 1 scan, so that group's timeline falls behind wall time.
-                    int allcateDataNum = (int)(updateInterval / (mgInfo.MonitorInterval * 1000)) ;
+                    // The scans due since the start less those made, so a remainder is carried
+                    // over. Example: 300 ms ticks with a 200 ms interval give 1, 2, 1, 2 scans.
+                    int allcateDataNum = (int)(Math.Floor(tickNum * updateInterval / (mgInfo.MonitorInterval * 1000)) - dataNums[i]);
 
                     long allocateOriginNo = originNos[i] + dataNums[i];
                     // The origin follows on from the scans generated so far, so numbers and times

@@ -104,9 +104,15 @@ namespace MelviRix.DAQEngine
                     // Flushes what is still buffered and the marks before the provider is
                     // released; afterwards dataSampler is null, so no more data may be appended.
                     peData.OpenWriter(dataFileFullPath);
-                    peData.WriteData();
-                    peData.WriteMark();
-                    peData.CloseWriter();
+                    try
+                    {
+                        peData.WriteData();
+                        peData.WriteMark();
+                    }
+                    finally
+                    {
+                        peData.CloseWriter();
+                    }
                     dataProvider = null;
                     dataSampler = null;
                     // Clearing the path makes a later Open build a new name from MakeDataFilePath.
@@ -230,12 +236,18 @@ namespace MelviRix.DAQEngine
                     bRetVal = peData.OpenWriter(fillPath);
                     if (bRetVal)
                     {
-                        bRetVal = peData.WriteData();
-                        if (bRetVal)
+                        try
                         {
-                            bRetVal = peData.WriteMark();
+                            bRetVal = peData.WriteData();
+                            if (bRetVal)
+                            {
+                                bRetVal = peData.WriteMark();
+                            }
                         }
-                        peData.CloseWriter();
+                        finally
+                        {
+                            peData.CloseWriter();
+                        }
                         if (bRetVal)
                         {
                             // Updated only when both data and marks were written, so a failed
