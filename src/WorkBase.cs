@@ -908,7 +908,7 @@ namespace MelviRix.DAQEngine
 
         /// <summary>
         /// Runs on the task started by a control call. It polls every 20 ms until the tick logic
-        /// reaches the desired status.
+        /// reaches the desired status, or until an error has answered the operation.
         /// </summary>
         private void WaitForCtrlOprtFinish(CtrlOprtType oprtType, LoggerStatus desireStatus)
         {
@@ -931,6 +931,13 @@ namespace MelviRix.DAQEngine
                             this.ctrlOprt = null;
                         }
                     }
+                    break;
+                }
+                // An operation that an error has already answered and cleared is waited for no
+                // longer.
+                WorkCtrlOprt oprt = this.ctrlOprt;
+                if (oprt == null || oprt.OprtType != oprtType)
+                {
                     break;
                 }
                 Thread.Sleep(20);
