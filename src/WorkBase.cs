@@ -1018,10 +1018,6 @@ namespace MelviRix.DAQEngine
                     }
                 }
 
-                if (this.alarms == null)
-                {
-                    this.alarms = new SortedSet<AlarmInfo>(new ByAlarmTime());
-                }
                 this.alarms.Clear();
                 if (this.alarmsOnGoing == null)
                 {
